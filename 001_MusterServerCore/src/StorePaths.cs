@@ -40,11 +40,11 @@ public static class StorePaths
         string absolute = Path.GetFullPath(storeFile);
         // Lowercasing before hashing maps paths that differ only in letter case to one key, and so
         // to one mutex and one event name.
-        byte[] digest = SHA256.HashData(Encoding.UTF8.GetBytes(absolute.ToLowerInvariant()));
+        byte[] digest = SHA256.Create().ComputeHash(Encoding.UTF8.GetBytes(absolute.ToLowerInvariant()));
         // Keeps the first 16 of the 64 uppercase hex characters, that is 8 of the 32 digest bytes.
         // For example, a key of 0123456789ABCDEF gives the mutex name
         // "PelraNorMuster-0123456789ABCDEF".
-        return Convert.ToHexString(digest)[..16];
+        return BitConverter.ToString(digest).Replace("-", "").Substring(0, 16);
     }
 
     /// <summary>The named mutex for one store. Per-store rather than one global name, so two store

@@ -123,8 +123,7 @@ public sealed class ServerHost : IDisposable
             UseShellExecute = false,
             CreateNoWindow = true,
         };
-        psi.ArgumentList.Add(Path.Combine(ServerDir, scriptRel));
-        foreach (var a in args) psi.ArgumentList.Add(a);
+        psi.Arguments = string.Join(" ", new[] { Path.Combine(ServerDir, scriptRel) }.Concat(args).Select(a => "\"" + a + "\""));
         // Scripts find the store through this variable as well as through any --state argument, so
         // both carry the same path.
         psi.Environment["ECLIPSE_MUSTER_STATE"] = StoreFile;
@@ -163,7 +162,7 @@ public sealed class ServerHost : IDisposable
             UseShellExecute = false,
             CreateNoWindow = true,
         };
-        psi.ArgumentList.Add(Path.Combine(ServerDir, "server.py"));
+        psi.Arguments = "\"" + Path.Combine(ServerDir, "server.py") + "\"";
         psi.Environment["ECLIPSE_MUSTER_STATE"] = StoreFile;
         _proc = Process.Start(psi)!;
         // The handshake must come before any tool call; its one reply line is consumed here so the
