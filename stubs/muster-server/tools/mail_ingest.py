@@ -71,7 +71,7 @@ if not messages:
     sys.exit(f"mail_ingest: no .eml or .jsonl messages in {args.source}")
 owner = args.owner_email.strip().lower()
 store = ms.load(args.state)
-records = store["records"]
+records, receipts_before = store["records"], len(store["receipts"])
 conversation_of = dict(store["message_ids"])  # Message-ID -> conversation record id, or "quarantined"
 seen, groups, duplicates, export = set(conversation_of), {}, 0, []
 for m in messages:
@@ -89,7 +89,7 @@ for m in messages:
 
 by_email = {r["fields"].get("email"): i for i, r in records.items() if r["kind"] == "person"}
 by_domain = {r["fields"].get("domain"): i for i, r in records.items() if r["kind"] == "company"}
-created, quarantined = [], []
+quarantined = []
 
 
 def person(name, addr):
@@ -97,9 +97,7 @@ def person(name, addr):
         domain = addr.split("@")[1]
         if domain not in by_domain:
             by_domain[domain] = ms.add_record(store, "company", {"name": domain, "domain": domain})
-            created.append("company")
         by_email[addr] = ms.add_record(store, "person", {"name": name, "email": addr, "company": by_domain[domain]})
-        created.append("person")
     return by_email[addr]
 
 
@@ -109,9 +107,10 @@ for key, group in groups.items():
     if key == "quarantined":
         reasons.append("joins a quarantined conversation")
     if reasons:
-        store["quarantine"].append({"conversation": group[0]["mid"] if key == "quarantined" else key,
-                                    "label": args.label, "message_ids": [m["mid"] for m in group], "reasons": reasons})
-        quarantined.append(f"{key}: {', '.join(reasons)}")
+        conversation = group[0]["mid"] if key == "quarantined" else key
+        store["quarantine"].append({"conversation": conversation, "label": args.label,
+                                    "message_ids": [m["mid"] for m in group], "reasons": reasons})
+        quarantined.append(f"{conversation}: {', '.join(reasons)}")
         for m in group:
             store["message_ids"][m["mid"]] = "quarantined"
             export.append({**m, "outcome": "quarantined: " + ", ".join(reasons)})
@@ -123,17 +122,14 @@ for key, group in groups.items():
         conversation_id = ms.add_record(store, "conversation", {
             "subject": group[0]["subject"], "label": args.label, "root_message_id": key,
             "message_ids": [m["mid"] for m in group], "participants": sorted(set(people))})
-        created.append("conversation")
         if opener and opener != owner:
             ms.add_record(store, "ticket", {"subject": group[0]["subject"], "conversation_id": conversation_id,
                                             "requester": by_email[opener], "opened": group[0]["date"], "status": "open"})
-            created.append("ticket")
     for m in group:
         outbound = bool(owner) and [a for _, a in addresses(m["from"])] == [owner]
         activity_id = ms.add_record(store, "activity", {
             "conversation_id": conversation_id, "message_id": m["mid"], "direction": "outbound" if outbound else "inbound",
             **{k: m[k] for k in ("from", "to", "cc", "subject", "date", "body")}})
-        created.append("activity")
         store["message_ids"][m["mid"]] = conversation_id
         export.append({**m, "outcome": "imported as " + activity_id})
 
@@ -143,6 +139,7 @@ if args.export_out:
         json.dump(export, f, indent=1)
 print(f"Imported {args.source} as '{args.label}': {len(messages)} message(s) read, {duplicates} duplicate(s), "
       f"{len(groups)} conversation(s), {len(quarantined)} quarantined.")
+created = [r["kind"] for r in store["receipts"][receipts_before:]]
 print("Created: " + ", ".join(f"{k} {created.count(k)}" for k in ms.KINDS if k != "deal"))
 for q in quarantined:
     print("Quarantined " + q)
