@@ -85,6 +85,19 @@ public sealed class MainFormTests : IDisposable
         Press("{\"cmd\":\"copy\",\"draft_id\":\"draft-1\"}");
         Assert.Equal(draft["body"]!.GetValue<string>(), Clipboard.GetText());
     }
+
+    [Fact]
+    public void AQueryWithAnApostropheStaysWholeInTheRenderedSearchBox()
+    {
+        Press("{\"cmd\":\"search\",\"query\":\"O'Brien\",\"kind\":\"\"}");
+        var page = Path.Combine(Fixtures.NewFolder(), "page.html");
+        File.WriteAllText(page, _web.CoreWebView2.Html + "<script>" + _web.CoreWebView2.LastScript + "</script>");
+        var psi = new ProcessStartInfo("chromium", $"--headless --no-sandbox --disable-gpu \"--user-data-dir={Fixtures.NewFolder()}\"" +
+            $" --dump-dom \"{new Uri(page).AbsoluteUri}\"") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+        using var chromium = Process.Start(psi)!;
+        chromium.StandardError.ReadToEndAsync();
+        Assert.Contains("id=\"q\" style=\"flex:2\" value=\"O'Brien\"", chromium.StandardOutput.ReadToEnd());
+    }
 }
 
 public class ProgramTests

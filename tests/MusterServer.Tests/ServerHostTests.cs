@@ -46,6 +46,31 @@ public class ServerHostTests
     }
 
     [Fact]
+    public async Task ScriptsAndAServerThatWriteMuchToStderrStillAnswer()
+    {
+        // Python's verbose mode logs every place each import looks, more than a pipe holds.
+        Environment.SetEnvironmentVariable("PYTHONVERBOSE", "2");
+        Environment.SetEnvironmentVariable("PYTHONPATH",
+            string.Join(Path.PathSeparator.ToString(), Enumerable.Range(0, 5).Select(_ => Fixtures.NewFolder())));
+        try
+        {
+            var run = Task.Run(() =>
+            {
+                using var host = Fixtures.StartedHost(Fixtures.NewFolder());
+                host.ImportMailboxExport(Fixtures.Mailbox(), Fixtures.Owner, Fixtures.Owner);
+                return host.Search("ticket", "", "analytic")["count"]!.GetValue<int>();
+            });
+            Assert.True(await Task.WhenAny(run, Task.Delay(60000)) == run, "the host hung on a full stderr pipe");
+            Assert.Equal(1, await run);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("PYTHONVERBOSE", null);
+            Environment.SetEnvironmentVariable("PYTHONPATH", null);
+        }
+    }
+
+    [Fact]
     public void DraftsFromAMissingStoreAreEmpty()
     {
         Assert.Empty(new ServerHost(Fixtures.NewFolder()).DraftsFromStore());

@@ -88,7 +88,7 @@ public sealed class MainForm : Form
             {
                 var cfg = JsonNode.Parse(File.ReadAllText(Path.Combine(driveDir, "drive.json")))?.AsObject();
                 if (cfg != null)
-                    _ = RunDrive(cfg);
+                    await RunDrive(cfg);
             }
             catch (Exception ex)
             {

@@ -128,9 +128,11 @@ public sealed class ServerHost : IDisposable
         // both carry the same path.
         psi.Environment["ECLIPSE_MUSTER_STATE"] = StoreFile;
         using var p = Process.Start(psi)!;
+        var errRead = p.StandardError.ReadToEndAsync();
         var outp = p.StandardOutput.ReadToEnd();
-        var err = p.StandardError.ReadToEnd();
-        // Both streams are read to the end before the exit code is checked, and the whole stdout
+        var err = errRead.Result;
+        // Both streams are read to the end, stderr alongside stdout so a full pipe cannot stall the
+        // script, before the exit code is checked, and the whole stdout
         // is returned.
         p.WaitForExit();
         // A non-zero exit carries trimmed stderr and stdout in the message, so the caller sees the
@@ -165,6 +167,8 @@ public sealed class ServerHost : IDisposable
         psi.Arguments = "\"" + Path.Combine(ServerDir, "server.py") + "\"";
         psi.Environment["ECLIPSE_MUSTER_STATE"] = StoreFile;
         _proc = Process.Start(psi)!;
+        // stderr is drained and dropped, so the server never blocks on a full pipe.
+        _proc.BeginErrorReadLine();
         // The handshake must come before any tool call; its one reply line is consumed here so the
         // next read gets the next response.
         Call("initialize", new JsonObject { ["protocolVersion"] = "2025-03-26" });

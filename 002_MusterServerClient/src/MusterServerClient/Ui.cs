@@ -55,7 +55,7 @@ pre{white-space:pre-wrap;font-family:Consolas,monospace;font-size:13px;}
 </section>
 <script>
 function post(cmd, extra){ window.chrome.webview.postMessage(Object.assign({cmd:cmd}, extra||{})); }
-function esc(s){ var d=document.createElement('div'); d.textContent=(s===null||s===undefined)?'':String(s); return d.innerHTML; }
+function esc(s){ var d=document.createElement('div'); d.textContent=(s===null||s===undefined)?'':String(s); return d.innerHTML.replace(/'/g,'&#39;'); }
 var subs=['records','record','drafts','ledger','ingest','about']; var currentSub='records';
 function show(sub){ currentSub=sub; subs.forEach(function(s){ document.getElementById('sub-'+s).style.display=(s===sub)?'block':'none'; var b=document.getElementById('nav-'+s); if(b) b.classList.toggle('sel', s===sub); }); }
 subs.forEach(function(s){ document.getElementById('nav-'+s).onclick=function(){ post('nav',{view:s}); }; });
