@@ -128,11 +128,11 @@ public sealed class ServerHost : IDisposable
         // both carry the same path.
         psi.Environment["ECLIPSE_MUSTER_STATE"] = StoreFile;
         using var p = Process.Start(psi)!;
+        // stderr is read alongside stdout, so a full pipe cannot stall the script.
         var errRead = p.StandardError.ReadToEndAsync();
         var outp = p.StandardOutput.ReadToEnd();
         var err = errRead.Result;
-        // Both streams are read to the end, stderr alongside stdout so a full pipe cannot stall the
-        // script, before the exit code is checked, and the whole stdout
+        // Both streams are read to the end before the exit code is checked, and the whole stdout
         // is returned.
         p.WaitForExit();
         // A non-zero exit carries trimmed stderr and stdout in the message, so the caller sees the
