@@ -180,6 +180,7 @@ public sealed class ServerHost : IDisposable
         // Errors are swallowed, so Stop can run twice or after the process has exited.
         try { _proc?.StandardInput.Close(); _proc?.WaitForExit(3000); } catch { }
         try { _proc?.Kill(); } catch { }
+        _proc?.Dispose();
         _proc = null;
     }
 
