@@ -13,16 +13,16 @@ internal static class Program
         if (dataDir.Length == 0)
             dataDir = StorePaths.DataRoot(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData));
         Directory.CreateDirectory(dataDir);
-        var cfgPath = StorePaths.StoreFile(dataDir);
+        var storeFile = StorePaths.StoreFile(dataDir);
         // Same mechanism as the service: one server per package on this PC.
-        using var instance = new Mutex(true, StorePaths.MutexName(cfgPath), out var first);
+        using var instance = new Mutex(true, StorePaths.MutexName(storeFile), out var first);
         if (!first)
         {
             // Second launch: hand the window to the running instance, not a
             // second window.
             try
             {
-                using var show = EventWaitHandle.OpenExisting(StorePaths.ShowEventName(cfgPath));
+                using var show = EventWaitHandle.OpenExisting(StorePaths.ShowEventName(storeFile));
                 show.Set();
             }
             catch { /* the running instance is gone; exit */ }
@@ -30,7 +30,7 @@ internal static class Program
         }
         // AutoReset means each Set from a later launch wakes the registered wait exactly once.
         using var showEvent = new EventWaitHandle(false, EventResetMode.AutoReset,
-            StorePaths.ShowEventName(cfgPath));
+            StorePaths.ShowEventName(storeFile));
         ServerHost host;
         try
         {
