@@ -114,8 +114,7 @@ public sealed class MainForm : Form
             st["error"] = _error;
             return st;
         }
-        var records = _host.Search(_kind, _query, _surface);
-        st["records"] = records;
+        st["records"] = _host.Search(_kind, _query, _surface);
         st["selected"] = _selected?.DeepClone();
         var ids = new JsonArray();
         // The ticket list always comes from the analytic surface with an empty query, whatever
@@ -131,7 +130,7 @@ public sealed class MainForm : Form
         var recsArr = receipts["receipts"]?.AsArray();
         // The head is the hash of the last receipt, or null when there are none.
         st["chainHead"] = recsArr is { Count: > 0 }
-            ? recsArr![recsArr.Count - 1]?["hash"]?.DeepClone() : null;
+            ? recsArr[recsArr.Count - 1]?["hash"]?.DeepClone() : null;
         // What is in the database right now, per kind — the proof the data
         // arrived: each number is a query the analytic store answered.
         var ingest = new JsonObject();

@@ -38,14 +38,13 @@ internal sealed class SplashForm : Form
         // A missing icon file is not an error, and the splash still shows its text.
         if (File.Exists(icon))
         {
-            var pic = new PictureBox
+            panel.Controls.Add(new PictureBox
             {
                 Image = Image.FromFile(icon),
                 SizeMode = PictureBoxSizeMode.Zoom,
                 Height = 110,
                 Dock = DockStyle.Fill,
-            };
-            panel.Controls.Add(pic);
+            });
         }
         panel.Controls.Add(new Label
         {
@@ -148,8 +147,7 @@ public sealed class ServerHost : IDisposable
         // Only the file's presence is checked: an existing store, whatever its contents, is never
         // re-initialised, and FirstRunReport stays null.
         if (File.Exists(StoreFile)) return;
-        var s1 = Path.Combine("tools", "tenant_store.py");
-        FirstRunReport = RunBundled(s1, "init", "--state", StoreFile);
+        FirstRunReport = RunBundled(Path.Combine("tools", "tenant_store.py"), "init", "--state", StoreFile);
     }
 
     public void Start()
@@ -192,8 +190,7 @@ public sealed class ServerHost : IDisposable
         _proc.StandardInput.Write(McpFraming.BuildRequest(id, method, parameters));
         _proc.StandardInput.Flush();
         // Each response must be exactly one line; end of stream means the child has gone.
-        var line = _proc.StandardOutput.ReadLine() ?? throw new InvalidOperationException("Muster server closed the stream");
-        return line;
+        return _proc.StandardOutput.ReadLine() ?? throw new InvalidOperationException("Muster server closed the stream");
     }
 
     // Tool calls are serialized: one request, one response line, under the lock.
@@ -259,11 +256,10 @@ public sealed class ServerHost : IDisposable
         try
         {
             var script = Path.Combine("tools", "mail_ingest.py");
-            var report = RunBundled(script,
+            return RunBundled(script,
                 "import", "--state", StoreFile,
                 "--source", folder, "--label", label, "--owner-email", ownerEmail,
                 "--export-out", Path.Combine(DataRoot, "mail-export-" + DateTime.UtcNow.ToString("yyyyMMddHHmmss") + ".json"));
-            return report;
         }
         finally { Start(); }
     }
