@@ -66,7 +66,7 @@ internal sealed class SplashForm : Form
         });
         panel.Controls.Add(new Label
         {
-            Text = "Version 0.2.0 - UNSIGNED",
+            Text = "Version " + VersionInfo.Version + " - UNSIGNED",
             TextAlign = ContentAlignment.MiddleCenter,
             Font = new Font("Segoe UI", 10),
             ForeColor = ColorTranslator.FromHtml("#a0aec0"),

@@ -1,3 +1,5 @@
+using MusterServer.Core;
+
 namespace MusterServerClient;
 
 /// <summary>
@@ -112,7 +114,7 @@ window.musterRender=function(s){
   document.getElementById('sub-ingest').innerHTML=ih;
   document.getElementById('importBtn').onclick=function(){ post('import_dialog',{label:document.getElementById('impLabel').value, owner:document.getElementById('impOwner').value}); };
   // About
-  document.getElementById('sub-about').innerHTML='<div class=\'title\'>About</div><div class=\'card\'><div class=\'wordmark\' style=\'font-size:17px\'>CYVORO</div><div class=\'value\'>CyvoRo - Windows app</div><div class=\'value\'>Version 0.2.0</div><div class=\'value\'>UNSIGNED</div><div class=\'small\'>UNSIGNED build - no code-signing certificate has been applied to this build. Local only: the Muster server runs on this PC over stdio; nothing leaves this PC. Data: %LOCALAPPDATA%\\PelraNor\\Muster</div><div class=\'small\'>Provenance. Governance. Proof.</div><div class=\'small\'>PROPRIETARY - PELRANOR TECHNOLOGIES LLC - COMPANY INTELLECTUAL PROPERTY</div></div>';
+  document.getElementById('sub-about').innerHTML='<div class=\'title\'>About</div><div class=\'card\'><div class=\'wordmark\' style=\'font-size:17px\'>CYVORO</div><div class=\'value\'>CyvoRo - Windows app</div><div class=\'value\'>Version " + VersionInfo.Version + @"</div><div class=\'value\'>UNSIGNED</div><div class=\'small\'>UNSIGNED build - no code-signing certificate has been applied to this build. Local only: the Muster server runs on this PC over stdio; nothing leaves this PC. Data: %LOCALAPPDATA%\\PelraNor\\Muster</div><div class=\'small\'>Provenance. Governance. Proof.</div><div class=\'small\'>PROPRIETARY - PELRANOR TECHNOLOGIES LLC - COMPANY INTELLECTUAL PROPERTY</div></div>';
 };
 </script></body></html>";
 }
